@@ -106,8 +106,8 @@ Run xcon with -help for more information.
 		}
 
 		/// <summary>
-		/// Reads flags in any order; options apply when met, so order matters for the derived
-		/// destination name.
+		/// Reads flags in any order; the derived destination name takes the last format given,
+		/// wherever it stands.
 		/// </summary>
 		static Arguments parseArguments(string[] args) {
 			// Parse Arguments
@@ -188,38 +188,6 @@ Run xcon with -help for more information.
 						// is a syntax error.
 						if (noflag == 0) {
 							arguments.SourceFilename = arg;
-							// Set destination with new extension only
-							string ext = String.Empty;
-							// The extension comes from the format set so far, so a -format flag
-							// placed after the source name changes Format but not this derived
-							// destination name.
-							switch(arguments.Format) {
-								case Formats.Bitmap:
-									ext = "bmp";
-									break;
-								case Formats.Jpeg:
-									ext = "jpg";
-									break;
-								case Formats.Gif:
-									ext = "gif";
-									break;
-								case Formats.Png:
-									ext = "png";
-									break;
-								case Formats.Tiff:
-									// The TIFF output extension is the three-letter "tif", while
-									// the flag value is "tiff".
-									ext = "tif";
-									break;
-								case Formats.Wmp:
-									ext = "wmp";
-									break;
-							}
-							int lastext = arg.LastIndexOf(".");
-							// Keeps everything up to and including the last dot and appends the
-							// new extension, e.g. "c:\temp\test.xaml" with png gives
-							// "c:\temp\test.png"; a name with no dot gets ".png" added.
-							arguments.DestinationFilename = (lastext >= 0 ? arg.Remove(lastext+1) : arg + ".") + ext;
 						}
 						else if (noflag == 1) {
 							arguments.DestinationFilename = arg;
@@ -236,6 +204,39 @@ Run xcon with -help for more information.
 						arguments.Error = true;
 						break;
 					}
+				}
+				// A source with no destination name derives one from the source
+				if (noflag == 1) {
+					// Set destination with new extension only
+					string ext = String.Empty;
+					// The extension comes from the format set by the last -format flag.
+					switch(arguments.Format) {
+						case Formats.Bitmap:
+							ext = "bmp";
+							break;
+						case Formats.Jpeg:
+							ext = "jpg";
+							break;
+						case Formats.Gif:
+							ext = "gif";
+							break;
+						case Formats.Png:
+							ext = "png";
+							break;
+						case Formats.Tiff:
+							// The TIFF output extension is the three-letter "tif", while
+							// the flag value is "tiff".
+							ext = "tif";
+							break;
+						case Formats.Wmp:
+							ext = "wmp";
+							break;
+					}
+					int lastext = arguments.SourceFilename.LastIndexOf(".");
+					// Keeps everything up to and including the last dot and appends the
+					// new extension, e.g. "c:\temp\test.xaml" with png gives
+					// "c:\temp\test.png"; a name with no dot gets ".png" added.
+					arguments.DestinationFilename = (lastext >= 0 ? arguments.SourceFilename.Remove(lastext+1) : arguments.SourceFilename + ".") + ext;
 				}
 			}
 			else {
