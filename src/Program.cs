@@ -232,11 +232,10 @@ Run xcon with -help for more information.
 							ext = "wmp";
 							break;
 					}
-					int lastext = arguments.SourceFilename.LastIndexOf(".");
-					// Keeps everything up to and including the last dot and appends the
-					// new extension, e.g. "c:\temp\test.xaml" with png gives
-					// "c:\temp\test.png"; a name with no dot gets ".png" added.
-					arguments.DestinationFilename = (lastext >= 0 ? arguments.SourceFilename.Remove(lastext+1) : arguments.SourceFilename + ".") + ext;
+					// Replaces only the file name's extension, e.g. "c:\temp\test.xaml" with png
+					// gives "c:\temp\test.png"; a name with no extension gets ".png" added, even
+					// in a folder with a dot in its name.
+					arguments.DestinationFilename = Path.ChangeExtension(arguments.SourceFilename, ext);
 				}
 			}
 			else {

@@ -45,6 +45,8 @@ namespace ElvaTix.Conversion {
 			Assert.Equal("dir/a.tif", arguments.DestinationFilename);
 			// A second name replaces the derived destination
 			Assert.Equal("out.png", parse("-format=tiff", "dir/a.xaml", "out.png").DestinationFilename);
+			// A dot in a folder name is no extension
+			Assert.Equal("john.doe/drawing.bmp", parse("john.doe/drawing").DestinationFilename);
 		}
 		
 		[Fact]
