@@ -315,14 +315,14 @@ Run xcon with -help for more information.
 				
 				// Encode to BMP
 				BmpBitmapEncoder encoder = new BmpBitmapEncoder();
-				encoder.Frames.Add(BitmapFrame.Create(bitmap as BitmapSource));
+				encoder.Frames.Add(BitmapFrame.Create(bitmap));
 				if (arguments.Verbose) {
 					Console.WriteLine("Encoded to bmp.");
 				}
 				
 				// Save to File
 				using (System.IO.FileStream fs = new System.IO.FileStream(destinationFilename, System.IO.FileMode.Create)) {
-                    encoder.Save(fs as System.IO.Stream);
+					encoder.Save(fs);
 					if (arguments.Verbose) {
 						Console.WriteLine("File saved: " + destinationFilename);
 					}
@@ -367,7 +367,7 @@ Run xcon with -help for more information.
 				
 				// Encode to JPEG
 				JpegBitmapEncoder encoder = new JpegBitmapEncoder();
-				encoder.Frames.Add(BitmapFrame.Create(bitmap as BitmapSource));
+				encoder.Frames.Add(BitmapFrame.Create(bitmap));
 				if (arguments.Verbose) {
 					Console.WriteLine("Encoded to jpeg.");
 				}
@@ -417,7 +417,7 @@ Run xcon with -help for more information.
 				
 				// Encode to GIF
 				GifBitmapEncoder encoder = new GifBitmapEncoder();
-				encoder.Frames.Add(BitmapFrame.Create(bitmap as BitmapSource));
+				encoder.Frames.Add(BitmapFrame.Create(bitmap));
 				if (arguments.Verbose) {
 					Console.WriteLine("Encoded to gif.");
 				}
@@ -467,7 +467,7 @@ Run xcon with -help for more information.
 				
 				// Encode to PNG
 				PngBitmapEncoder encoder = new PngBitmapEncoder();
-				encoder.Frames.Add(BitmapFrame.Create(bitmap as BitmapSource));
+				encoder.Frames.Add(BitmapFrame.Create(bitmap));
 				if (arguments.Verbose) {
 					Console.WriteLine("Encoded to png.");
 				}
@@ -517,7 +517,7 @@ Run xcon with -help for more information.
 				
 				// Encode to TIFF
 				TiffBitmapEncoder encoder = new TiffBitmapEncoder();
-				encoder.Frames.Add(BitmapFrame.Create(bitmap as BitmapSource));
+				encoder.Frames.Add(BitmapFrame.Create(bitmap));
 				if (arguments.Verbose) {
 					Console.WriteLine("Encoded to tiff.");
 				}
@@ -567,7 +567,7 @@ Run xcon with -help for more information.
 				
 				// Encode to WMP
 				WmpBitmapEncoder encoder = new WmpBitmapEncoder();
-				encoder.Frames.Add(BitmapFrame.Create(bitmap as BitmapSource));
+				encoder.Frames.Add(BitmapFrame.Create(bitmap));
 				if (arguments.Verbose) {
 					Console.WriteLine("Encoded to wmp.");
 				}
