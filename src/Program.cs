@@ -183,9 +183,8 @@ Run xcon with -help for more information.
 						}
 					}
 					else if (!arg.StartsWith("-")) {
-						// The first bare argument is the source and also yields a default
-						// destination; a second bare argument replaces that default, and a third
-						// is a syntax error.
+						// The first bare argument is the source and the second the destination;
+						// a third is a syntax error.
 						if (noflag == 0) {
 							arguments.SourceFilename = arg;
 						}
